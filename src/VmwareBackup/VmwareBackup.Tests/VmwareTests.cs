@@ -105,6 +105,23 @@ namespace VmwareBackup.Tests
             Assert.Equal(VirtualMachinePowerState.poweredOff, server.Objects[vm1.Value]["runtime.powerState"]);
         }
 
+        [Fact]
+        public void connect_gives_the_servers_name_and_version_or_the_error()
+        {
+            Server(Esxi, "1041");
+            Server(VCenter, "1042");
+            string success = "", error = null, version = null;
+            new Vmware().connect("127.0.0.1", "root", "secret", "1041", ref success, ref error, ref version);
+            Assert.Equal(new[] { Esxi, "8.0.2" }, new[] { success, version });
+            new Vmware().connect("127.0.0.1", "root", "secret", "1042", ref success, ref error, ref version);
+            Assert.Equal(new[] { VCenter, "8.0.3", null }, new[] { success, version, error });
+
+            success = "";
+            new Vmware().connect("127.0.0.1", "root", "wrong", "1042", ref success, ref error, ref version);
+            Assert.Equal("Cannot complete login due to an incorrect user name or password.", error);
+            Assert.Equal("", success);
+        }
+
         [Theory]
         [InlineData("41,943,040 KB", 41943040UL)]
         [InlineData("40 GB", 41943040UL)]

@@ -501,6 +501,70 @@ namespace VmwareBackup
 
         public void connect(string ipaddress, string username, string password, string port, ref string success, ref string error, ref string version)
         { 
+            try
+            {
+                writetrace("Entered connect");
+                ManagedObjectReference SIC = new ManagedObjectReference();
+                ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(AcceptAllCertifications);
+                ServicePointManager.DefaultConnectionLimit = 99;
+                {
+                    // Override automatic validation of SSL server certificates.
+                    ServicePointManager.ServerCertificateValidationCallback +=
+                        delegate (object sender, X509Certificate cert,
+                                  X509Chain chain, SslPolicyErrors sslPolicyErrors)
+                        { return true; };
+                }
+
+                // Lets ensure we only negiotiate TLS 1.x here
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+
+                // Lets set the global default policy to be the same as xsi:, and to trust any SSL certificate we may encounter
+                ServicePointManager.CertificatePolicy = new CertPolicy();
+
+                SIC.type = "ServiceInstance";
+                SIC.Value = "ServiceInstance";
+
+                VimService service;
+                service = new VimService();
+                service.Timeout = 60000000;
+                service.Url = "https://" + ipaddress.Trim() + ":" + port.Trim() + "/sdk";
+                service.CookieContainer = new System.Net.CookieContainer();
+
+                ServiceContent _sic;
+                try
+                {
+                    _sic = service.RetrieveServiceContent(SIC);
+                }
+                catch (System.Exception ex)
+                {
+                    error = ex.Message;
+                    return;
+                }
+                version = _sic.about.version;
+
+                try
+                {
+                    service.Login(_sic.sessionManager, username, password, null);
+                }
+                catch (System.Exception ex)
+                {
+                    error = ex.Message;
+                    return;
+                }
+                success = _sic.about.name;
+                try
+                {
+                    service.Logout(_sic.sessionManager);
+                }
+                catch (Exception ex)
+                {
+                    writetrace("Error in Logout" + ex.ToString());
+                }
+            }
+            catch (Exception ex)
+            {
+                writetrace("Error connect" + ex.ToString());
+            }
         }
 
         public void getvmfromdatacentre(string dcname, string dcip, ref VimService service, ref ServiceContent _sic, ObjectContent[] ocary, ref List<string> vmamachines)
