@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using Vim25Api;
-using VmwareBackup;
 using Xunit;
 
 namespace VmwareBackup.Tests
@@ -98,11 +97,11 @@ namespace VmwareBackup.Tests
             VimServer server = Server(Esxi, "1031");
             new Vmware().VMPowerState("vm1", "127.0.0.1", "root", "secret", "1031");
             Assert.Equal(VirtualMachinePowerState.poweredOff, server.Objects[vm1.Value]["runtime.powerState"]);
-            new Vmware().VMPowerState("vm2", "127.0.0.1", "root", "secret", "1031", false);
-            Assert.Equal(VirtualMachinePowerState.poweredOn, server.Objects[vm2.Value]["runtime.powerState"]);
-            Assert.Equal(VirtualMachinePowerState.poweredOff, server.Objects[vm1.Value]["runtime.powerState"]);
-            new Vmware().VMPowerState("vm9", "127.0.0.1", "root", "secret", "1031", false);
-            Assert.Equal(VirtualMachinePowerState.poweredOff, server.Objects[vm1.Value]["runtime.powerState"]);
+            new Vmware().VMPowerState("vm1", "127.0.0.1", "root", "secret", "1031", false);
+            Assert.Equal(VirtualMachinePowerState.poweredOn, server.Objects[vm1.Value]["runtime.powerState"]);
+            Assert.Equal(VirtualMachinePowerState.poweredOff, server.Objects[vm2.Value]["runtime.powerState"]);
+            new Vmware().VMPowerState("vm9", "127.0.0.1", "root", "secret", "1031");
+            Assert.Equal(VirtualMachinePowerState.poweredOn, server.Objects[vm1.Value]["runtime.powerState"]);
         }
 
         [Fact]
