@@ -13,6 +13,7 @@ namespace Vim25Api
         public readonly string User;
         public readonly string Password;
         public int PageSize = 100;
+        public int Sessions; // logged in and not yet logged out
         private readonly Dictionary<string, List<ObjectContent>> pages = new Dictionary<string, List<ObjectContent>>();
         private readonly Dictionary<string, ManagedObjectReference> datacenterOfHost = new Dictionary<string, ManagedObjectReference>();
         private int lastId;

@@ -48,11 +48,12 @@ namespace Vim25Api
                 throw new SoapException("Cannot complete login due to an incorrect user name or password.", SoapException.ClientFaultCode);
             }
             loggedIn = true;
+            server.Sessions++;
         }
 
         public void Logout(ManagedObjectReference _this)
         {
-            Session();
+            Session().Sessions--;
             loggedIn = false;
         }
 

@@ -1,5 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Security;
 using Vim25Api;
 using Xunit;
 
@@ -72,6 +74,7 @@ namespace VmwareBackup.Tests
             }, machines);
             Assert.Null(error);
             Assert.Equal("8.0.3", version);
+            Assert.Equal(0, server.Sessions);
 
             new Vmware().GetVMdatastore("127.0.0.1", "root", "secret", "1012", ref machines, ref error, ref version);
             Assert.Equal("Please enter vcenter Username/Password", error);
@@ -89,6 +92,9 @@ namespace VmwareBackup.Tests
             Assert.Equal(vm2.Value, ids["vm2"]);
             Assert.Equal("poweredOn", states["vm1"]);
             Assert.Equal("poweredOff", states["vm2"]);
+
+            new Vmware().GetVMwaremachines_forvmcreation("127.0.0.1", "root", "secret", "1029", ref ids, ref states, ref error, ref version);
+            Assert.Equal("Unable to connect to the remote server", error);
         }
 
         [Fact]
@@ -112,6 +118,10 @@ namespace VmwareBackup.Tests
             string success = "", error = null, version = null;
             new Vmware().connect("127.0.0.1", "root", "secret", "1041", ref success, ref error, ref version);
             Assert.Equal(new[] { Esxi, "8.0.2" }, new[] { success, version });
+            // A certificate is trusted only when it validates, by the callback and by the policy that connect installs.
+            Assert.True(ServicePointManager.ServerCertificateValidationCallback(null, null, null, SslPolicyErrors.None));
+            Assert.False(ServicePointManager.ServerCertificateValidationCallback(null, null, null, SslPolicyErrors.RemoteCertificateNameMismatch));
+            Assert.False(ServicePointManager.CertificatePolicy.CheckValidationResult(null, null, null, unchecked((int)0x800B0109))); // an untrusted root
             new Vmware().connect("127.0.0.1", "root", "secret", "1042", ref success, ref error, ref version);
             Assert.Equal(new[] { VCenter, "8.0.3", null }, new[] { success, version, error });
 
@@ -126,6 +136,7 @@ namespace VmwareBackup.Tests
         [InlineData("40 GB", 41943040UL)]
         [InlineData("2 TB", 2147483648UL)]
         [InlineData("512 MB", 524288UL)]
+        [InlineData("1.5 GB", 1572864UL)]
         [InlineData("forty GB", 0UL)]
         [InlineData("unknown", 0UL)]
         public void GetSizeinKiloBytesWithCulture_reads_disk_sizes(string size, ulong kilobytes)

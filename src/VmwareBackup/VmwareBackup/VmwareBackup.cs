@@ -152,27 +152,27 @@ namespace VmwareBackup
                 double tempnumber = 0;
                 if (formattedSize.EndsWith("TB"))
                 {
-                    double.TryParse(formattedSize.Substring(0, formattedSize.IndexOf("TB")).Trim(), NumberStyles.AllowThousands, new CultureInfo("en-US"), out tempnumber);
+                    double.TryParse(formattedSize.Substring(0, formattedSize.IndexOf("TB")).Trim(), NumberStyles.AllowThousands | NumberStyles.AllowDecimalPoint, new CultureInfo("en-US"), out tempnumber);
                     sizeInBytes = Convert.ToUInt64((tempnumber * 1099511627776));
                 }
                 else if (formattedSize.EndsWith("GB"))
                 {
-                    double.TryParse(formattedSize.Substring(0, formattedSize.IndexOf("GB")).Trim(), NumberStyles.AllowThousands, new CultureInfo("en-US"), out tempnumber);
+                    double.TryParse(formattedSize.Substring(0, formattedSize.IndexOf("GB")).Trim(), NumberStyles.AllowThousands | NumberStyles.AllowDecimalPoint, new CultureInfo("en-US"), out tempnumber);
                     sizeInBytes = Convert.ToUInt64((tempnumber * 1073741824));
                 }
                 else if (formattedSize.EndsWith("MB"))
                 {
-                    double.TryParse(formattedSize.Substring(0, formattedSize.IndexOf("MB")).Trim(), NumberStyles.AllowThousands, new CultureInfo("en-US"), out tempnumber);
+                    double.TryParse(formattedSize.Substring(0, formattedSize.IndexOf("MB")).Trim(), NumberStyles.AllowThousands | NumberStyles.AllowDecimalPoint, new CultureInfo("en-US"), out tempnumber);
                     sizeInBytes = Convert.ToUInt64((tempnumber * 1048576));
                 } // 1024*1024
                 else if (formattedSize.EndsWith("KB"))
                 {
-                    double.TryParse(formattedSize.Substring(0, formattedSize.IndexOf("KB")).Trim(), NumberStyles.AllowThousands, new CultureInfo("en-US"), out tempnumber);
+                    double.TryParse(formattedSize.Substring(0, formattedSize.IndexOf("KB")).Trim(), NumberStyles.AllowThousands | NumberStyles.AllowDecimalPoint, new CultureInfo("en-US"), out tempnumber);
                     sizeInBytes = Convert.ToUInt64((tempnumber * 1024));
                 }
                 else if (formattedSize.EndsWith("B"))
                 {
-                    double.TryParse(formattedSize.Substring(0, formattedSize.IndexOf("B")).Trim(), NumberStyles.AllowThousands, new CultureInfo("en-US"), out tempnumber);
+                    double.TryParse(formattedSize.Substring(0, formattedSize.IndexOf("B")).Trim(), NumberStyles.AllowThousands | NumberStyles.AllowDecimalPoint, new CultureInfo("en-US"), out tempnumber);
                     sizeInBytes = Convert.ToUInt64(tempnumber);
                 }
             }
@@ -294,7 +294,7 @@ namespace VmwareBackup
 
         private bool AcceptAllCertifications(object sender, X509Certificate certification, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
-            return true;
+            return sslPolicyErrors == SslPolicyErrors.None;
         }
 
         public void GetVMwaremachines_forvmcreation(string ipaddress, string username, string password, string port, ref Hashtable virtualmachine, ref Hashtable virtualmachine_powerstate, ref string error, ref string version)
@@ -306,17 +306,17 @@ namespace VmwareBackup
                 ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(AcceptAllCertifications);
                 ServicePointManager.DefaultConnectionLimit = 99;
                 {
-                    // Override automatic validation of SSL server certificates.
+                    // Trust an SSL server certificate only when its automatic validation passes.
                     ServicePointManager.ServerCertificateValidationCallback +=
                         delegate (object sender, X509Certificate cert,
                                   X509Chain chain, SslPolicyErrors sslPolicyErrors)
-                        { return true; };
+                        { return sslPolicyErrors == SslPolicyErrors.None; };
                 }
 
                 // Lets ensure we only negiotiate TLS 1.x here
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-                // Lets set the global default policy to be the same as xsi:, and to trust any SSL certificate we may encounter
+                // Lets set the global default policy to be the same as xsi:, and to trust only an SSL certificate that validates
                 ServicePointManager.CertificatePolicy = new CertPolicy();
 
                 SIC.type = "ServiceInstance";
@@ -354,6 +354,7 @@ namespace VmwareBackup
             catch (Exception ex)
             {
                 writetrace("Error GetVMwaremachines_forvmcreation" + ex.ToString());
+                error = ex.Message;
             }
         }
 
@@ -366,17 +367,17 @@ namespace VmwareBackup
                 ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(AcceptAllCertifications);
                 ServicePointManager.DefaultConnectionLimit = 99;
                 {
-                    // Override automatic validation of SSL server certificates.
+                    // Trust an SSL server certificate only when its automatic validation passes.
                     ServicePointManager.ServerCertificateValidationCallback +=
                         delegate (object sender, X509Certificate cert,
                                   X509Chain chain, SslPolicyErrors sslPolicyErrors)
-                        { return true; };
+                        { return sslPolicyErrors == SslPolicyErrors.None; };
                 }
 
                 // Lets ensure we only negiotiate TLS 1.x here
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-                // Lets set the global default policy to be the same as xsi:, and to trust any SSL certificate we may encounter
+                // Lets set the global default policy to be the same as xsi:, and to trust only an SSL certificate that validates
                 ServicePointManager.CertificatePolicy = new CertPolicy();
 
                 SIC.type = "ServiceInstance";
@@ -440,17 +441,17 @@ namespace VmwareBackup
             ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(AcceptAllCertifications);
             ServicePointManager.DefaultConnectionLimit = 99;
             {
-                // Override automatic validation of SSL server certificates.
+                // Trust an SSL server certificate only when its automatic validation passes.
                 ServicePointManager.ServerCertificateValidationCallback +=
                     delegate(object sender, X509Certificate cert,
                               X509Chain chain, SslPolicyErrors sslPolicyErrors)
-                { return true; };
+                { return sslPolicyErrors == SslPolicyErrors.None; };
             }
 
             // Lets ensure we only negiotiate TLS 1.x here
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-            // Lets set the global default policy to be the same as xsi:, and to trust any SSL certificate we may encounter
+            // Lets set the global default policy to be the same as xsi:, and to trust only an SSL certificate that validates
             ServicePointManager.CertificatePolicy = new CertPolicy();
 
             SIC.type = "ServiceInstance";
@@ -508,17 +509,17 @@ namespace VmwareBackup
                 ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(AcceptAllCertifications);
                 ServicePointManager.DefaultConnectionLimit = 99;
                 {
-                    // Override automatic validation of SSL server certificates.
+                    // Trust an SSL server certificate only when its automatic validation passes.
                     ServicePointManager.ServerCertificateValidationCallback +=
                         delegate (object sender, X509Certificate cert,
                                   X509Chain chain, SslPolicyErrors sslPolicyErrors)
-                        { return true; };
+                        { return sslPolicyErrors == SslPolicyErrors.None; };
                 }
 
                 // Lets ensure we only negiotiate TLS 1.x here
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-                // Lets set the global default policy to be the same as xsi:, and to trust any SSL certificate we may encounter
+                // Lets set the global default policy to be the same as xsi:, and to trust only an SSL certificate that validates
                 ServicePointManager.CertificatePolicy = new CertPolicy();
 
                 SIC.type = "ServiceInstance";
@@ -748,17 +749,17 @@ namespace VmwareBackup
                 ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(AcceptAllCertifications);
                 ServicePointManager.DefaultConnectionLimit = 99;
                 {
-                    // Override automatic validation of SSL server certificates.
+                    // Trust an SSL server certificate only when its automatic validation passes.
                     ServicePointManager.ServerCertificateValidationCallback +=
                         delegate(object sender, X509Certificate cert,
                                   X509Chain chain, SslPolicyErrors sslPolicyErrors)
-                    { return true; };
+                    { return sslPolicyErrors == SslPolicyErrors.None; };
                 }
 
                 // Lets ensure we only negiotiate TLS 1.x here
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-                // Lets set the global default policy to be the same as xsi:, and to trust any SSL certificate we may encounter
+                // Lets set the global default policy to be the same as xsi:, and to trust only an SSL certificate that validates
                 ServicePointManager.CertificatePolicy = new CertPolicy();
 
                 writetrace("Entered GetVMdatastore");
@@ -901,6 +902,14 @@ namespace VmwareBackup
                     {
                         writetrace("Error GetVMdatastore loop" + ex.ToString());
                     }
+                }
+                try
+                {
+                    service.Logout(_sic.sessionManager);
+                }
+                catch (Exception ex)
+                {
+                    writetrace("Error in Logout" + ex.ToString());
                 }
             }
             catch (Exception ex)

@@ -152,12 +152,12 @@ namespace VmwareBackup
         }
     }
 
-    // Trusts every server certificate, as the comment above each use says.
+    // Trusts a server certificate only when validation found no problem in it, as the comment above each use says.
     public class CertPolicy : ICertificatePolicy
     {
         public bool CheckValidationResult(ServicePoint srvPoint, X509Certificate certificate, WebRequest request, int certificateProblem)
         {
-            return true;
+            return certificateProblem == 0;
         }
     }
 
