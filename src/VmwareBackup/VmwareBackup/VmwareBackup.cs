@@ -614,12 +614,12 @@ namespace VmwareBackup
 
                         string vmPathName = configInfo.files.vmPathName;
 
-                        ManagedObjectReference[] hosts = (ManagedObjectReference[])(getProperties(ref _sic, ref service, mr, new string[] { "datastore" })[0]);
-                        foreach (ManagedObjectReference hostMO in hosts)
+                        ManagedObjectReference[] datastores = (ManagedObjectReference[])(getProperties(ref _sic, ref service, mr, new string[] { "datastore" })[0]);
+                        foreach (ManagedObjectReference datastoreMO in datastores)
                         {
                             try
                             {
-                                string hostname = ((GetObjectProperties(ref service, ref _sic, _sic.propertyCollector, hostMO, new string[] { "summary" }))[0].propSet[0].val as Vim25Api.DatastoreSummary).name;
+                                string datastorename = ((GetObjectProperties(ref service, ref _sic, _sic.propertyCollector, datastoreMO, new string[] { "summary" }))[0].propSet[0].val as Vim25Api.DatastoreSummary).name;
                             }
                             catch (Exception ex)
                             {
@@ -819,15 +819,15 @@ namespace VmwareBackup
                 propertyFilterSpec.objectSet[0].selectSet = selectionSpecs1;
 
                 PropertyFilterSpec[] PropertyFilterSpec1 = new PropertyFilterSpec[] { propertyFilterSpec };
-                ObjectContent[] objcontroot_test = retrievePropertiesEx(ref service, propertyCollector, PropertyFilterSpec1);
-                foreach (ObjectContent objectc in objcontroot_test)
+                ObjectContent[] objcontroot = retrievePropertiesEx(ref service, propertyCollector, PropertyFilterSpec1);
+                foreach (ObjectContent objectc in objcontroot)
                 {
                     try
                     {
                         ManagedObjectReference mr = objectc.obj;
                         DynamicProperty[] dps = objectc.propSet;
                         string datacentername = "";
-                        string datacentermor = "";
+                        string hostname = "";
                         foreach (DynamicProperty dp in dps)
                         {
                             try
@@ -863,14 +863,14 @@ namespace VmwareBackup
                         {
                             try
                             {
-                                ManagedObjectReference vmmr = objectc1.obj;
-                                DynamicProperty[] vmdps = objectc1.propSet;
-                                foreach (DynamicProperty vmdp in vmdps)
+                                ManagedObjectReference hostmr = objectc1.obj;
+                                DynamicProperty[] hostdps = objectc1.propSet;
+                                foreach (DynamicProperty hostdp in hostdps)
                                 {
-                                    if (vmdp.name.Equals("name"))
+                                    if (hostdp.name.Equals("name"))
                                     {
-                                        string value = (string)vmdp.val;
-                                        datacentermor = value;
+                                        string value = (string)hostdp.val;
+                                        hostname = value;
                                         System.Console.WriteLine("VM name:" + value);
                                     }
                                 }
@@ -882,14 +882,14 @@ namespace VmwareBackup
                                 PropertyFilterSpec propertyFilterSpec2 = new PropertyFilterSpec();
                                 propertyFilterSpec2.propSet = propertySpecs;
                                 propertyFilterSpec2.objectSet = new ObjectSpec[] { new ObjectSpec() };
-                                propertyFilterSpec2.objectSet[0].obj = vmmr;
+                                propertyFilterSpec2.objectSet[0].obj = hostmr;
                                 propertyFilterSpec2.objectSet[0].skip = false;
                                 propertyFilterSpec2.objectSet[0].selectSet = selectionSpecs1; ;
 
                                 PropertyFilterSpec[] fs1;
                                 fs1 = new PropertyFilterSpec[] { propertyFilterSpec2 };
                                 ObjectContent[] objcontvm = retrievePropertiesEx(ref service, propertyCollector, fs1);
-                                getvmfromdatacentre(datacentername, datacentermor, ref service, ref _sic, objcontvm, ref virtualmachine);
+                                getvmfromdatacentre(datacentername, hostname, ref service, ref _sic, objcontvm, ref virtualmachine);
 
                             }
                             catch(Exception ex)
