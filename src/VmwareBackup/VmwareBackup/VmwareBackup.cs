@@ -90,7 +90,7 @@ namespace VmwareBackup
                     }
                 }
                 //Check if Combinational Size of chainedVMDKs/VMDKs is >= Than totalSnaps
-                if (((int)(chainedVMDK / vmdkCount)) >= totalSnapCount + 1)
+                if (chainedVMDK / vmdkCount >= totalSnapCount + 1)
                 {
                     return true;
                 }
@@ -229,11 +229,11 @@ namespace VmwareBackup
                 {
                     if (sizestrings.Length > 1)
                     {
-                        int startingpos = Convert.ToInt32(sizestrings[1].ToString());
+                        int startingpos = Convert.ToInt32(sizestrings[1]);
 
                         try
                         {
-                            changes = _service.QueryChangedDiskAreas(entityreference, snapshotreference, startingpos, 0, sizestrings[0].ToString());
+                            changes = _service.QueryChangedDiskAreas(entityreference, snapshotreference, startingpos, 0, sizestrings[0]);
                         }
                         catch (Exception ex)
                         {
@@ -648,15 +648,15 @@ namespace VmwareBackup
                                         storagesPathsandsizes = storagesPathsandsizes + "\u0006" + Vmdksize;
 
                                         Vim25Api.VirtualDiskFlatVer2BackingInfo dstore = ((Vim25Api.VirtualDiskFlatVer2BackingInfo)(backing));
-                                        ManagedObjectReference datastoreMo = ((Vim25Api.VirtualDeviceFileBackingInfo)(dstore)).datastore;
+                                        ManagedObjectReference datastoreMo = dstore.datastore;
 
                                         Vim25Api.VirtualMachineConfigInfo datastoreObj = (Vim25Api.VirtualMachineConfigInfo)GetDynamicProperty(ref service, ref _sic, datastoreMo, "datastore");
-                                        string ds = ((Vim25Api.VirtualDeviceFileBackingInfo)(dstore)).datastore.ToString();
+                                        string ds = dstore.datastore.ToString();
                                         if (dstore != null)
                                         {
                                             for (; (dstore = dstore.parent) != null; )
                                             {
-                                                storagesPaths = storagesPaths + "\u0006" + ((Vim25Api.VirtualDeviceFileBackingInfo)(dstore)).fileName;
+                                                storagesPaths = storagesPaths + "\u0006" + dstore.fileName;
                                             }
                                         }
                                     }
@@ -800,13 +800,13 @@ namespace VmwareBackup
                     return;
                 }
 
-                ManagedObjectReference rootFolder = (ManagedObjectReference)_sic.rootFolder;
+                ManagedObjectReference rootFolder = _sic.rootFolder;
 
                 string[][] properties1 =
                 {
                     new[] { "Datacenter", "name" },
                 };
-                ManagedObjectReference propertyCollector = (ManagedObjectReference)_sic.propertyCollector;
+                ManagedObjectReference propertyCollector = _sic.propertyCollector;
 
                 SelectionSpec[] selectionSpecs1 = buildFullTraversal();
                 PropertySpec[] propertySpecs = BuildPropertySpecArray(properties1);
