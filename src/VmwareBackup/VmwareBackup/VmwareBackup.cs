@@ -185,7 +185,7 @@ namespace VmwareBackup
             return sizeInBytes / 1024; // hardcoded
         }
 
-        private Tuple<ulong, Hashtable> CalculateTotalVmdkSize(VimService _service, Hashtable m_diskcollection, Hashtable m_datastorecollection, string vmname, string backupapth, string backuploc, ManagedObjectReference entityreference, ManagedObjectReference snapshotreference)
+        private Tuple<ulong, Hashtable> CalculateTotalVmdkSize(VimService _service, Hashtable m_diskcollection, Hashtable m_datastorecollection, string vmname, string backuppath, string backuploc, ManagedObjectReference entityreference, ManagedObjectReference snapshotreference)
         {
             Hashtable changedVmdks = new Hashtable();
             DiskChangeInfo changes = null;
@@ -206,26 +206,26 @@ namespace VmwareBackup
                 string vmdkName = enumerator.Value.ToString();
                 StringBuilder maxblocksvalue = new StringBuilder(255);
 
-                string vmdkpathwithocetped = vmdkPath;
-                vmdkpathwithocetped = vmdkpathwithocetped.Replace('[', '#');
-                vmdkpathwithocetped = vmdkpathwithocetped.Replace(']', '#');
-                int res1 = GetPrivateProfileString(vmname, vmdkpathwithocetped, "", maxblocksvalue, 255, backupapth + "\\" + "backup.ini");
+                string escapedvmdkpath = vmdkPath;
+                escapedvmdkpath = escapedvmdkpath.Replace('[', '#');
+                escapedvmdkpath = escapedvmdkpath.Replace(']', '#');
+                GetPrivateProfileString(vmname, escapedvmdkpath, "", maxblocksvalue, 255, backuppath + "\\" + "backup.ini");
                 changeId = maxblocksvalue.ToString();
-                bool iswithcolan = false;
+                bool issplit = false;
                 string[] sizestrings = null;
                 writetrace("Incremental operation started before split");
                 try
                 {
                     sizestrings = changeId.Split('\u0006');
-                    iswithcolan = true;
+                    issplit = true;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    iswithcolan = false;
+                    issplit = false;
                 }
 
-                bool iserrocome = false;
-                if (iswithcolan)
+                bool queryfailed = false;
+                if (issplit)
                 {
                     if (sizestrings.Length > 1)
                     {
@@ -235,10 +235,10 @@ namespace VmwareBackup
                         {
                             changes = _service.QueryChangedDiskAreas(entityreference, snapshotreference, startingpos, 0, sizestrings[0]);
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
                             writetrace("Incremental operation error_query reached");
-                            iserrocome = true;
+                            queryfailed = true;
                         }
                     }
                     else
@@ -248,28 +248,28 @@ namespace VmwareBackup
                         {
                             changes = _service.QueryChangedDiskAreas(entityreference, snapshotreference, 2000, 0, changeId);
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
                             writetrace("Incremental operation else error_query reached");
-                            iserrocome = true;
+                            queryfailed = true;
                         }
                     }
                 }
 
-                bool item = true;
+                bool haschanges = true;
                 try
                 {
                     long a = changes.changedArea.Length;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     writetrace("No changes to incremental backup");
-                    item = false;
+                    haschanges = false;
                 }
 
-                if (!iserrocome)
+                if (!queryfailed)
                 {
-                    if (item)
+                    if (haschanges)
                     {
                         try
                         {
