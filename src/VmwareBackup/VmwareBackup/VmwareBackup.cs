@@ -23,10 +23,9 @@ namespace VmwareBackup
         private bool isDeltaDiskCase(ref ServiceContent _sic, ref VimService service, ManagedObjectReference moRef)
         {
             writetrace("entered isDeltaDiskCase");
-            ManagedObjectReference machineObj = moRef;
             try
             {
-                Vim25Api.VirtualMachineConfigInfo configInfo = (Vim25Api.VirtualMachineConfigInfo)GetDynamicProperty(ref service, ref _sic, machineObj, "config");
+                Vim25Api.VirtualMachineConfigInfo configInfo = (Vim25Api.VirtualMachineConfigInfo)GetDynamicProperty(ref service, ref _sic, moRef, "config");
                 foreach (Vim25Api.VirtualDevice device in configInfo.hardware.device)
                 {
                     if (device.GetType() == typeof(Vim25Api.VirtualDisk))
@@ -52,12 +51,12 @@ namespace VmwareBackup
             }
         }
 
-        private bool isDeltaDiskCase_diffimplementaionMultiplesnap(ref ServiceContent _sic, ref VimService service, ManagedObjectReference moRef, TaskInfo datastoreObj, int totalSnapCount = 0)
+        private bool isDeltaDiskCase_diffimplementationMultiplesnap(ref ServiceContent _sic, ref VimService service, ManagedObjectReference moRef, TaskInfo taskInfo, int totalSnapCount = 0)
         {
             int vmdkCount = 0, chainedVMDK = 0;
             try
             {
-                ManagedObjectReference vmMoRef = (ManagedObjectReference)(datastoreObj.result);
+                ManagedObjectReference vmMoRef = (ManagedObjectReference)(taskInfo.result);
                 Vim25Api.VirtualMachineConfigInfo configInfo = (Vim25Api.VirtualMachineConfigInfo)GetDynamicProperty(ref service, ref _sic, vmMoRef, "config");
                 foreach (Vim25Api.VirtualDevice device in configInfo.hardware.device)
                 {
@@ -854,7 +853,7 @@ namespace VmwareBackup
                         propertyFilterSpec1.objectSet = new ObjectSpec[] { new ObjectSpec() };
                         propertyFilterSpec1.objectSet[0].obj = mr;
                         propertyFilterSpec1.objectSet[0].skip = false;
-                        propertyFilterSpec1.objectSet[0].selectSet = selectionSpecs1; ;
+                        propertyFilterSpec1.objectSet[0].selectSet = selectionSpecs1;
 
                         PropertyFilterSpec[] fs;
                         fs = new PropertyFilterSpec[] { propertyFilterSpec1 };
@@ -884,7 +883,7 @@ namespace VmwareBackup
                                 propertyFilterSpec2.objectSet = new ObjectSpec[] { new ObjectSpec() };
                                 propertyFilterSpec2.objectSet[0].obj = hostmr;
                                 propertyFilterSpec2.objectSet[0].skip = false;
-                                propertyFilterSpec2.objectSet[0].selectSet = selectionSpecs1; ;
+                                propertyFilterSpec2.objectSet[0].selectSet = selectionSpecs1;
 
                                 PropertyFilterSpec[] fs1;
                                 fs1 = new PropertyFilterSpec[] { propertyFilterSpec2 };
